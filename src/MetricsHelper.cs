@@ -61,6 +61,22 @@ namespace Box.Metrics.Reporter
         }
 
         /// <summary>
+        /// Reads a Gen204JsonEndpoint override from the same registry key. Without one the given
+        /// endpoint is kept.
+        /// </summary>
+        internal static string GetGen204JsonEndpoint(string endpoint)
+        {
+            string overrideEndpoint;
+            if (new RegistryUtilities().GetValue(new Tuple<RegistryHive, RegistryView, string, string>(RegistryHive.LocalMachine, RegistryView.Registry32, System.IO.Path.Combine("Software", System.IO.Path.Combine("Box", "Box for Office")), "Gen204JsonEndpoint"), out overrideEndpoint))
+            {
+                Logging.LogInfo("There was a Gen204JsonEndpoint set up: " + overrideEndpoint);
+                return overrideEndpoint;
+            }
+
+            return endpoint;
+        }
+
+        /// <summary>
         /// Returns the raw "Release" DWORD of the .NET 4 Full setup key as a string, not a version
         /// name.
         /// </summary>

@@ -85,7 +85,7 @@ namespace Box.Metrics.Reporter
                 this.metricsSendTimer.Stop();
                 // Shutdown of the shared store happens only when the cross-process mutex is
                 // acquired within ShutdownWaitInterval.
-                using (Mutex boxMetricsMutex = new Mutex(true, "Global\\{69F121A3-A6A5-4FBA-868E-A9C354687FFD}"))
+                using (Mutex boxMetricsMutex = new Mutex(false, "Global\\{69F121A3-A6A5-4FBA-868E-A9C354687FFD}"))
                 {
                     try
                     {
@@ -146,7 +146,7 @@ namespace Box.Metrics.Reporter
                 using (httpClient)
                 using (HttpRequestMessage request = new HttpRequestMessage())
                 {
-                    request.RequestUri = new Uri(gen204_json_endpoint);
+                    request.RequestUri = new Uri(MetricsHelper.GetGen204JsonEndpoint(gen204_json_endpoint));
                     request.Method = HttpMethod.Post;
                     // The payload is a one-element JSON array holding the metric's data
                     // dictionary.
@@ -216,7 +216,7 @@ namespace Box.Metrics.Reporter
             try
             {
                 //create db file with inherit permissions
-                using (Mutex boxMetricsMutex = new Mutex(true, "Global\\{69F121A3-A6A5-4FBA-868E-A9C354687FFD}"))
+                using (Mutex boxMetricsMutex = new Mutex(false, "Global\\{69F121A3-A6A5-4FBA-868E-A9C354687FFD}"))
                 {
                     if (boxMetricsMutex.WaitOne(MetricsConfig.WaitIntervalMinutes))
                     {
@@ -271,7 +271,7 @@ namespace Box.Metrics.Reporter
                 try
                 {
                     Logging.LogDebug("ReportMetrics called");
-                    using (Mutex boxMetricsMutex = new Mutex(true, "Global\\{69F121A3-A6A5-4FBA-868E-A9C354687FFD}"))
+                    using (Mutex boxMetricsMutex = new Mutex(false, "Global\\{69F121A3-A6A5-4FBA-868E-A9C354687FFD}"))
                     {
                         if (boxMetricsMutex.WaitOne(MetricsConfig.WaitIntervalMinutes))
                         {
@@ -314,8 +314,9 @@ namespace Box.Metrics.Reporter
         {
                         try
             {
-                using (Mutex boxMetricsMutex = new Mutex(true, "Global\\{69F121A3-A6A5-4FBA-868E-A9C354687FFD}"))
+                using (Mutex boxMetricsMutex = new Mutex(false, "Global\\{69F121A3-A6A5-4FBA-868E-A9C354687FFD}"))
                 {
+                    boxMetricsMutex.WaitOne();
                     if (!this.initialized)
                     {
                         this.Init();
