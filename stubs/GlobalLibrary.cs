@@ -60,16 +60,24 @@ namespace Box.GlobalLibrary
     public class RegistryUtilities
     {
         /// <summary>
+        /// Mono's registry can miss a value when several threads open the same key at once.
+        /// </summary>
+        private static readonly object registryLock = new object();
+
+        /// <summary>
         /// Reads a value given as hive, view, key path and value name. False when the key or the
         /// value is absent.
         /// </summary>
         public bool GetValue(Tuple<RegistryHive, RegistryView, string, string> location, out string value)
         {
-            using (var baseKey = RegistryKey.OpenBaseKey(location.Item1, location.Item2))
-            using (var key = baseKey.OpenSubKey(location.Item3))
+            lock (registryLock)
             {
-                value = key?.GetValue(location.Item4)?.ToString();
-                return value != null;
+                using (var baseKey = RegistryKey.OpenBaseKey(location.Item1, location.Item2))
+                using (var key = baseKey.OpenSubKey(location.Item3))
+                {
+                    value = key?.GetValue(location.Item4)?.ToString();
+                    return value != null;
+                }
             }
         }
     }

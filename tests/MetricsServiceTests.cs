@@ -64,9 +64,9 @@ namespace Box.Metrics.Reporter.Tests
             service.Start(1);
             service.RecordSingleMetric(new UserActionMetric(Component.Excel, first, 1));
             Assert.Contains(first, Sandbox.Store());
-            Thread.Sleep(TimeSpan.FromSeconds(7));
 
-            Assert.DoesNotContain(first, Sandbox.Store());
+            // The first tick comes 5 seconds after Start.
+            Assert.True(WaitFor(() => !Sandbox.Store().Contains(first)), "the store was not flushed");
             Assert.Contains("Flushed metric: {\"name\":\"" + first, log.ToString());
 
             service.Stop();
