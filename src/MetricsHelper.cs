@@ -86,8 +86,7 @@ namespace Box.Metrics.Reporter
                                                  System.IO.Path.Combine("Microsoft",
                                                  System.IO.Path.Combine("NET Framework Setup",
                                                  System.IO.Path.Combine("NDP", "v4\\Full"))));
-            // The value stays "Unsupported" only when GetValue throws. A false return may already
-            // have replaced it through the out parameter.
+            // The value is "Unsupported" when GetValue fails or throws.
             string fwkVersion = "Unsupported";
             var regUtils = new RegistryUtilities();
 
@@ -100,6 +99,7 @@ namespace Box.Metrics.Reporter
                 else 
                 {
                     Logging.LogDebug("Can't get .Net Fwk version: " + fwkVersion);
+                    fwkVersion = "Unsupported";
                 }
             }
             catch (Exception e)

@@ -87,16 +87,21 @@ namespace Box.Metrics.Reporter
                 // acquired within ShutdownWaitInterval.
                 using (Mutex boxMetricsMutex = new Mutex(false, "Global\\{69F121A3-A6A5-4FBA-868E-A9C354687FFD}"))
                 {
+                    bool acquired = false;
                     try
                     {
-                        if (boxMetricsMutex.WaitOne(MetricsConfig.ShutdownWaitInterval))
+                        acquired = boxMetricsMutex.WaitOne(MetricsConfig.ShutdownWaitInterval);
+                        if (acquired)
                         {
                             this.boxMetrics.Shutdown();
                         }
                     }
                     finally
                     {
-                        boxMetricsMutex.ReleaseMutex();
+                        if (acquired)
+                        {
+                            boxMetricsMutex.ReleaseMutex();
+                        }
                         // The service is marked uninitialized even if shutdown was skipped, so the
                         // next record re-runs Init.
                         this.initialized = false;
@@ -307,8 +312,8 @@ namespace Box.Metrics.Reporter
         }
 
         /// <summary>
-        /// Initializes the service at most once under the mutex. The record itself is written after
-        /// the mutex has been released.
+        /// Initializes the service at most once under the mutex. The record is written and the store
+        /// shut down before the mutex is released.
         /// </summary>
         private void RecordSingleMetricLogic(string metricName, Dictionary<string, string> metricData)
         {
@@ -317,31 +322,34 @@ namespace Box.Metrics.Reporter
                 using (Mutex boxMetricsMutex = new Mutex(false, "Global\\{69F121A3-A6A5-4FBA-868E-A9C354687FFD}"))
                 {
                     boxMetricsMutex.WaitOne();
-                    if (!this.initialized)
+                    try
                     {
-                        this.Init();
+                        if (!this.initialized)
+                        {
+                            this.Init();
+                        }
+
+                        if (!boxMetrics.Initialized)
+                        {
+                            boxMetrics.Init(this.configuration);
+                        }
+
+                        this.boxMetrics.Record(metricName, metricData);
                     }
-
-                    boxMetricsMutex.ReleaseMutex();
+                    finally
+                    {
+                        // The store is always shut down after a record, whether or not it succeeded.
+                        if (boxMetrics.Initialized)
+                        {
+                            boxMetrics.Shutdown();
+                        }
+                        boxMetricsMutex.ReleaseMutex();
+                    }
                 }
-                if (!boxMetrics.Initialized)
-                {
-                    boxMetrics.Init(this.configuration);
-                }
-
-                this.boxMetrics.Record(metricName, metricData);
             }
             catch (Exception unexpectedException)
             {
                 Logging.LogException(unexpectedException, Logging.GetModuleAndMethodName(1));
-            }
-            finally
-            {
-                // The store is always shut down after a record, whether or not it succeeded.
-                if (boxMetrics.Initialized)
-                {
-                    boxMetrics.Shutdown();
-                }
             }
         }
     }

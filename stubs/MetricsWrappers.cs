@@ -1,6 +1,7 @@
 // Stand-in for the maker's Box.Metrics.Wrappers: the local metrics store. Each record is one JSON
 // line in the file at MetricDataPath; a flush hands the records on by logging them, then empties
 // the file.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using Box.GlobalLibrary;
@@ -40,10 +41,17 @@ namespace Box.Metrics.Wrappers
             }
         }
 
+        /// <summary>
+        /// Appends one record. A store that is shut down takes none.
+        /// </summary>
         public void Record(string name, Dictionary<string, string> data)
         {
             lock (this.storeLock)
             {
+                if (!this.Initialized)
+                {
+                    throw new InvalidOperationException("The metrics store is shut down.");
+                }
                 File.AppendAllText(this.path, JsonConvert.SerializeObject(new { name, data }) + "\n");
             }
         }

@@ -34,6 +34,15 @@ namespace Box.Metrics.Reporter.Tests
             var names = Enumerable.Range(0, 20).Select(i => "async-" + i + "-" + Guid.NewGuid()).ToList();
             names.ForEach(name => fresh.RecordSingleMetricAsync(new UserActionMetric(Component.Word, name, 1)));
             Assert.True(WaitFor(() => names.All(Sandbox.Store().Contains)), "not every async record landed");
+
+            string waiting = "waiting-" + Guid.NewGuid();
+            WhileTheStoreMutexIsHeldElsewhere(() =>
+            {
+                fresh.RecordSingleMetricAsync(new UserActionMetric(Component.Word, waiting, 1));
+                Thread.Sleep(500);
+                Assert.DoesNotContain(waiting, Sandbox.Store());
+            });
+            Assert.True(WaitFor(() => Sandbox.Store().Contains(waiting)), "the record did not land once the mutex was free");
         }
 
         [Fact]
@@ -69,10 +78,14 @@ namespace Box.Metrics.Reporter.Tests
             Assert.True(WaitFor(() => !Sandbox.Store().Contains(first)), "the store was not flushed");
             Assert.Contains("Flushed metric: {\"name\":\"" + first, log.ToString());
 
-            service.Stop();
+            // Another holder keeps the store's mutex past ShutdownWaitInterval.
+            WhileTheStoreMutexIsHeldElsewhere(service.Stop);
             Assert.False(service.Initialized);
             service.RecordSingleMetric(new UserActionMetric(Component.Excel, second, 1));
             Assert.Contains(second, Sandbox.Store());
+
+            service.Stop();
+            Assert.False(service.Initialized);
             Assert.DoesNotContain("Exception", log.ToString());
         }
 
@@ -124,6 +137,36 @@ namespace Box.Metrics.Reporter.Tests
             var endpoint = new Gen204Endpoint();
             Sandbox.OfficeKey().SetValue("Gen204JsonEndpoint", endpoint.Url);
             return endpoint;
+        }
+
+        private static void WhileTheStoreMutexIsHeldElsewhere(Action action)
+        {
+            using (var held = new ManualResetEventSlim())
+            using (var done = new ManualResetEventSlim())
+            {
+                var holder = new Thread(() =>
+                {
+                    using (var mutex = new Mutex(false, "Global\\{69F121A3-A6A5-4FBA-868E-A9C354687FFD}"))
+                    {
+                        mutex.WaitOne();
+                        held.Set();
+                        done.Wait();
+                        mutex.ReleaseMutex();
+                    }
+                });
+                holder.IsBackground = true;
+                holder.Start();
+                Assert.True(held.Wait(10000), "the store's mutex was not released");
+                try
+                {
+                    action();
+                }
+                finally
+                {
+                    done.Set();
+                    holder.Join();
+                }
+            }
         }
 
         private static bool WaitFor(Func<bool> condition)
