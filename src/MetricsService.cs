@@ -191,7 +191,7 @@ namespace Box.Metrics.Reporter
 
             this.configuration = new MetricsConfiguration
             {
-                ApplicationID = $"{"Box For Office"} {this.Component}",
+                ApplicationID = $"Box For Office {this.Component}",
                 ApplicationName = "BoxForOffice",
                 DeviceID = MetricsHelper.GetDeviceId(),
                 ApplicationVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(),
