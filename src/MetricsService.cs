@@ -317,7 +317,7 @@ namespace Box.Metrics.Reporter
         /// </summary>
         private void RecordSingleMetricLogic(string metricName, Dictionary<string, string> metricData)
         {
-                        try
+            try
             {
                 using (Mutex boxMetricsMutex = new Mutex(false, "Global\\{69F121A3-A6A5-4FBA-868E-A9C354687FFD}"))
                 {
