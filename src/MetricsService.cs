@@ -60,11 +60,11 @@ namespace Box.Metrics.Reporter
                 // For example, 10 minutes gives 600000 ms. The multiplication can overflow to a
                 // negative value for very large inputs, and a negative value also leaves the
                 // default in place.
-                var avoidEdgeCaseTimer = sendMetricsIntervalMinutes * 60000;
+                var requestedInterval = sendMetricsIntervalMinutes * 60000;
                 sendMetricsInterval = (int)MetricsConfig.SendMetricIntervalMinutes.TotalMilliseconds;
-                if (avoidEdgeCaseTimer > 0 && avoidEdgeCaseTimer < sendMetricsInterval)
+                if (requestedInterval > 0 && requestedInterval < sendMetricsInterval)
                 {
-                    sendMetricsInterval = avoidEdgeCaseTimer;
+                    sendMetricsInterval = requestedInterval;
                 }
                 metricsSendTimer = new System.Timers.Timer(this.sendMetricsDueTime);
                 // Timer callbacks run on thread-pool threads, and an async void handler means
