@@ -38,9 +38,19 @@ namespace Box.Metrics.Reporter.Tests
             return log;
         }
 
+        /// <summary>
+        /// Reads the store without the service's mutex, so it shares the file with a write.
+        /// </summary>
         internal static string Store()
         {
-            return File.Exists(StorePath) ? File.ReadAllText(StorePath) : "";
+            if (!File.Exists(StorePath))
+            {
+                return "";
+            }
+            using (var reader = new StreamReader(new FileStream(StorePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
         }
     }
 }
